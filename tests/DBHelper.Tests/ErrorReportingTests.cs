@@ -1,16 +1,18 @@
-using System.Data.Common;
-using System.Data.SqlClient;
 using System.Net;
 using System.Net.Sockets;
 using Xunit;
 
 namespace Zenritix.DBAccess.Tests
 {
+    /// <summary>J12: a failure is reported through IsErrorFound and ErrorMessage, never thrown.</summary>
+    [Collection("stand-in")]
     public class ErrorReportingTests
     {
-        static ErrorReportingTests()
+        readonly StandInFixture fixture;
+
+        public ErrorReportingTests(StandInFixture fixture)
         {
-            DbProviderFactories.RegisterFactory("System.Data.SqlClient", SqlClientFactory.Instance);
+            this.fixture = fixture;
         }
 
         [Fact]
@@ -20,13 +22,26 @@ namespace Zenritix.DBAccess.Tests
             listener.Start();
             int port = ((IPEndPoint)listener.LocalEndpoint).Port;
             listener.Stop();
-            var db = new DBHelper("Data Source=127.0.0.1," + port + ";User ID=u;Password=p;Connect Timeout=2", "System.Data.SqlClient");
+            var db = new DBHelper("Data Source=127.0.0.1," + port + ";User ID=u;Password=p;Connect Timeout=2", StandInFixture.Provider);
 
             db.ExecuteNonQuery("SELECT 1");
 
             Assert.True(db.IsErrorFound);
             Assert.StartsWith("<span style='color: Red'>A network-related", db.ErrorMessage);
             Assert.EndsWith("</span>", db.ErrorMessage);
+        }
+
+        [Fact]
+        public void ServerErrorIsReportedAndConnectionServesNextCall()
+        {
+            var db = fixture.New();
+
+            Assert.Empty(db.FillTable("SELECT * FROM NoSuchTable").Rows);
+            Assert.True(db.IsErrorFound);
+            Assert.Equal("<span style='color: Red'>Table 'dbhelper.NoSuchTable' doesn't exist</span>", db.ErrorMessage);
+
+            Assert.Equal(2, db.ExecuteScalar("SELECT 1 + 1"));
+            Assert.False(db.IsErrorFound);
         }
     }
 }
