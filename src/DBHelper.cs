@@ -419,10 +419,8 @@ namespace Zenritix.DBAccess
                     }
                     DbDataAdapter dbAdapter = DbProviderFactories.GetFactory(Provider).CreateDataAdapter();
                     dbAdapter.SelectCommand = myDbCommand;
-                    // Unlike the other FillTable overloads, success never resets IsErrorFound
-                    // here, so after an earlier failure the flag stays true until some other call
-                    // clears it.
                     dbAdapter.Fill(dtblTable);
+                    IsErrorFound = false;
                 }
                 catch (Exception Ex)
                 {
@@ -635,11 +633,10 @@ namespace Zenritix.DBAccess
                         }
                         catch { }
                     }
+                    IsErrorFound = false;
                 }
                 catch (Exception Ex)
                 {
-                    // IsErrorFound is set only on failure in this overload; a successful call
-                    // leaves the previous value unchanged.
                     IsErrorFound = true;
                     ErrorMessage = Ex.Message;
                 }

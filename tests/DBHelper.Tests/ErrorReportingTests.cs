@@ -1,3 +1,4 @@
+using System.Collections;
 using System.Net;
 using System.Net.Sockets;
 using Xunit;
@@ -41,6 +42,20 @@ namespace Zenritix.DBAccess.Tests
             Assert.Equal("<span style='color: Red'>Table 'dbhelper.NoSuchTable' doesn't exist</span>", db.ErrorMessage);
 
             Assert.Equal(2, db.ExecuteScalar("SELECT 1 + 1"));
+            Assert.False(db.IsErrorFound);
+        }
+
+        [Fact]
+        public void SuccessAfterFailureClearsErrorInEveryOverload()
+        {
+            var db = fixture.New();
+
+            db.FillTable("SELECT * FROM NoSuchTable");
+            Assert.NotEmpty(db.FillTable(StandInFixture.Provider, fixture.Connection, "ItemsProc", null, false).Rows);
+            Assert.False(db.IsErrorFound);
+
+            db.FillTable("SELECT * FROM NoSuchTable");
+            Assert.Equal(15, db.ExecuteStoredProcedure("AddTen", new Hashtable { { "@n", 5 } }, true, StandInFixture.Provider, fixture.Connection));
             Assert.False(db.IsErrorFound);
         }
     }
