@@ -52,7 +52,7 @@ namespace SqlServerStandIn
         }
     }
 
-    /// <summary>A column or parameter as TDS describes it: its type byte, length, precision and scale.</summary>
+    /// <summary>A column or parameter as TDS describes it: its type byte, length, precision, scale and nullability.</summary>
     record Meta(string Name, byte Type, int Len, byte Prec = 0, byte Scale = 0, bool Null = true);
 
     class Session
@@ -64,7 +64,8 @@ namespace SqlServerStandIn
         static readonly byte[] Collation = { 0x09, 0x04, 0xD0, 0x00, 0x34 };
         static readonly Encoding Ansi = CodePagesEncodingProvider.Instance.GetEncoding(1252);
 
-        static readonly Dictionary<Type, (byte Type, int Len)> Fixed = new Dictionary<Type, (byte, int)>
+        // The nullable TDS type and length that a column of each .NET type goes back as.
+        static readonly Dictionary<Type, (byte Type, int Len)> ClrTypes = new Dictionary<Type, (byte, int)>
         {
             [typeof(bool)] = (BITN, 1), [typeof(byte)] = (INTN, 1), [typeof(sbyte)] = (INTN, 2), [typeof(short)] = (INTN, 2),
             [typeof(ushort)] = (INTN, 4), [typeof(int)] = (INTN, 4), [typeof(uint)] = (INTN, 8), [typeof(long)] = (INTN, 8),
@@ -320,7 +321,7 @@ namespace SqlServerStandIn
             if (c.DataTypeName == "BIT" && c.ColumnSize == 1) return new Meta(c.ColumnName, BITN, 1, Null: nullable);
             if (c.DataType == typeof(decimal))
                 return new Meta(c.ColumnName, DECIMALN, 17, (byte)Math.Min(c.NumericPrecision ?? 38, 38), (byte)Math.Min(c.NumericScale ?? 0, 28), nullable);
-            if (Fixed.TryGetValue(c.DataType, out var f)) return new Meta(c.ColumnName, f.Type, f.Len, Null: nullable);
+            if (ClrTypes.TryGetValue(c.DataType, out var f)) return new Meta(c.ColumnName, f.Type, f.Len, Null: nullable);
             int size = c.ColumnSize ?? 0;
             return new Meta(c.ColumnName, NVARCHAR, size > 0 && size <= 4000 ? size * 2 : 0xFFFF, Null: nullable);
         }
