@@ -43,6 +43,11 @@ namespace Zenritix.DBAccess.Tests
 
             Assert.Equal(2, db.ExecuteScalar("SELECT 1 + 1"));
             Assert.False(db.IsErrorFound);
+
+            // DeriveParameters finds no such procedure: reported, not thrown.
+            Assert.Equal(-1, db.ExecuteStoredProcedure("NoSuchProc", null, false));
+            Assert.True(db.IsErrorFound);
+            Assert.Contains("NoSuchProc", db.ErrorMessage);
         }
 
         [Fact]
