@@ -404,7 +404,7 @@ namespace SqlServerStandIn
                     if (n == 0xFFFF) return DBNull.Value;
                     bytes = r.ReadBytes(n);
                 }
-                return (m.Type == NVARCHAR || m.Type == NCHAR ? Encoding.Unicode : Ansi).GetString(bytes);
+                return TextEncoding(m.Type).GetString(bytes);
             }
             int length = r.ReadByte();
             if (length == 0) return DBNull.Value;
@@ -489,7 +489,7 @@ namespace SqlServerStandIn
                     w.Write((byte)(days >> 16));
                     break;
                 default:
-                    var bytes = (m.Type == BIGVARCHR || m.Type == BIGCHAR ? Ansi : Encoding.Unicode).GetBytes(Convert.ToString(v, CultureInfo.InvariantCulture));
+                    var bytes = TextEncoding(m.Type).GetBytes(Convert.ToString(v, CultureInfo.InvariantCulture));
                     if (m.Len != 0xFFFF) w.Write((ushort)bytes.Length);
                     else
                     {
@@ -503,6 +503,8 @@ namespace SqlServerStandIn
         }
 
         static bool IsText(byte type) => type == NVARCHAR || type == NCHAR || type == BIGVARCHR || type == BIGCHAR;
+
+        static Encoding TextEncoding(byte type) => type == BIGVARCHR || type == BIGCHAR ? Ansi : Encoding.Unicode;
 
         static object Small(object v) => v is DBNull ? v : Convert.ToInt16(v);
 
