@@ -533,14 +533,13 @@ namespace Zenritix.DBAccess
 
         public DataRow GetDataRow(String Query)
         {
-            // Rows[0] throws IndexOutOfRangeException when the query returns no rows or failed,
-            // because FillTable then hands back an empty table.
-            return FillTable(ProviderName, ConnectionString, Query).Rows[0];
+            // No rows, or a failed query, gives null as the RowIndex overloads do.
+            return GetDataRow(Query, 0);
         }
 
         public DataRow GetDataRow(String Connection, string Query)
         {
-            return FillTable(ProviderName, Connection, Query).Rows[0];
+            return GetDataRow(ProviderName, Connection, Query, 0);
         }
 
         /// <summary>
@@ -559,7 +558,7 @@ namespace Zenritix.DBAccess
 
         public DataRow GetDataRow(String Provider, String Connection, string Query)
         {
-            return (FillTable(Provider, Connection, Query).Rows[0]);
+            return GetDataRow(Provider, Connection, Query, 0);
         }
 
         public DataRow GetDataRow(String Provider, String Connection, string Query, int RowIndex)

@@ -113,6 +113,9 @@ namespace Zenritix.DBAccess.Tests
             Assert.Equal("Pear", db.GetDataRow(Provider, fixture.Connection, query, 1)["Name"]);
             Assert.Null(db.GetDataRow(query, 3));
             Assert.Null(db.GetDataRow(Provider, fixture.Connection, query, -1));
+            Assert.Null(db.GetDataRow("SELECT Name FROM Items WHERE Id < 0"));
+            Assert.Null(db.GetDataRow(fixture.Connection, "SELECT Name FROM NoSuchTable"));
+            Assert.Null(db.GetDataRow(Provider, fixture.Connection, "SELECT Name FROM Items WHERE Id < 0"));
         }
 
         [Fact]
