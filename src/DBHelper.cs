@@ -54,13 +54,11 @@ namespace Zenritix.DBAccess
 
         public int ExecuteNonQuery(string Query)
         {
-            String sConnectionProvider = ProviderName;
-            String sConnection = ConnectionString;
             int iRecordAffected = 0;
 
-            using (DbConnection myConnection = DbProviderFactories.GetFactory(sConnectionProvider).CreateConnection())
+            using (DbConnection myConnection = DbProviderFactories.GetFactory(ProviderName).CreateConnection())
             {
-                myConnection.ConnectionString = sConnection;
+                myConnection.ConnectionString = ConnectionString;
                 DbCommand sqlComm = myConnection.CreateCommand();
 
                 sqlComm.CommandText = Query;
@@ -527,8 +525,7 @@ namespace Zenritix.DBAccess
             // Single quotes in the table name are doubled so it stays inside the N'...' literal; a
             // null name becomes an empty string.
             string Query = "execute sp_pkeys N'" + (TableName ?? string.Empty).Replace("'", "''") + "'";
-            DataTable dtblTable = FillTable(Query);
-            return dtblTable;
+            return FillTable(Query);
         }
 
         public DataRow GetDataRow(String Query)
