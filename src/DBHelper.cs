@@ -444,7 +444,7 @@ namespace Zenritix.DBAccess
 
         public DataSet FillDataset(String Provider, String Connection, string Query)
         {
-            DataSet dtblTable = new DataSet();
+            DataSet dsDataset = new DataSet();
             using (DbConnection myConnection = DbProviderFactories.GetFactory(Provider).CreateConnection())
             {
                 myConnection.ConnectionString = Connection;
@@ -457,7 +457,7 @@ namespace Zenritix.DBAccess
                     sqlComm.Connection.Open();
                     DbDataAdapter dbAdapter = DbProviderFactories.GetFactory(Provider).CreateDataAdapter();
                     dbAdapter.SelectCommand = sqlComm;
-                    dbAdapter.Fill(dtblTable);
+                    dbAdapter.Fill(dsDataset);
                     IsErrorFound = false;
                 }
                 catch (Exception Ex)
@@ -474,7 +474,7 @@ namespace Zenritix.DBAccess
                     }
                 }
             }
-            return dtblTable;
+            return dsDataset;
         }
 
         public DataTable FillTableSchema(string Query)
