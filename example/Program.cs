@@ -34,19 +34,19 @@ foreach (string sql in new[]
     if (db.IsErrorFound) Show(sql, null);
 }
 
-Show("J1 ExecuteNonQuery", db.ExecuteNonQuery("INSERT INTO Fruit (Name, Price) VALUES ('Apple', 0.50), ('Pear', 0.75)"));
-Show("J2 ExecuteScalar", db.ExecuteScalar("SELECT Name FROM Fruit WHERE Id = 2"));
-Show("J3 FillTable", db.FillTable("SELECT Id, Name, Price FROM Fruit"));
-Show("J4 FillTable (procedure)", db.FillTable("FruitProc", null, false));
-Show("J5 FillDataset", db.FillDataset("SELECT 1; SELECT 2").Tables.Count + " tables");
-Show("J6 FillTableSchema", string.Join(", ", db.FillTableSchema("SELECT * FROM Fruit").PrimaryKey.Select(c => c.ColumnName)) + " is the key");
-Show("J7 GetSchema", db.GetSchema("Fruit"));
-Show("J8 GetDataRow", string.Join(", ", db.GetDataRow("SELECT Id, Name FROM Fruit", 1).ItemArray));
-Show("J9 ExecuteStoredProcedure", db.ExecuteStoredProcedure("Twice", new Hashtable { { "@n", 21 } }, true));
-Show("J10 ExecuteStoredProcedureNew", db.ExecuteStoredProcedureNew("FruitProc", new Hashtable { { "@OperationType", "I" }, { "@FruitName", "Plum" } }, true));
+Show("ExecuteNonQuery", db.ExecuteNonQuery("INSERT INTO Fruit (Name, Price) VALUES ('Apple', 0.50), ('Pear', 0.75)"));
+Show("ExecuteScalar", db.ExecuteScalar("SELECT Name FROM Fruit WHERE Id = 2"));
+Show("FillTable", db.FillTable("SELECT Id, Name, Price FROM Fruit"));
+Show("FillTable (procedure)", db.FillTable("FruitProc", null, false));
+Show("FillDataset", db.FillDataset("SELECT 1; SELECT 2").Tables.Count + " tables");
+Show("FillTableSchema", string.Join(", ", db.FillTableSchema("SELECT * FROM Fruit").PrimaryKey.Select(c => c.ColumnName)) + " is the key");
+Show("GetSchema", db.GetSchema("Fruit"));
+Show("GetDataRow", string.Join(", ", db.GetDataRow("SELECT Id, Name FROM Fruit", 1).ItemArray));
+Show("ExecuteStoredProcedure", db.ExecuteStoredProcedure("Twice", new Hashtable { { "@n", 21 } }, true));
+Show("ExecuteStoredProcedureNew", db.ExecuteStoredProcedureNew("FruitProc", new Hashtable { { "@OperationType", "I" }, { "@FruitName", "Plum" } }, true));
 var command = new SqlCommand("FruitProc");
 command.Parameters.AddWithValue("@OperationType", "I");
 command.Parameters.AddWithValue("@FruitName", "Fig");
 command.Parameters.Add("@OutPutId", SqlDbType.Int).Direction = ParameterDirection.Output;
-Show("J11 ExecuteCommand", db.ExecuteCommand(command) + " row, new id " + command.Parameters["@OutPutId"].Value);
-Show("J12 error reporting", db.FillTable("SELECT * FROM NoSuchTable"));
+Show("ExecuteCommand", db.ExecuteCommand(command) + " row, new id " + command.Parameters["@OutPutId"].Value);
+Show("Error reporting", db.FillTable("SELECT * FROM NoSuchTable"));

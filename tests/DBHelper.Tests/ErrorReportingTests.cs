@@ -5,7 +5,7 @@ using Xunit;
 
 namespace Zenritix.DBAccess.Tests
 {
-    /// <summary>J12: a failure is reported through IsErrorFound and ErrorMessage, never thrown.</summary>
+    /// <summary>A failure is reported through IsErrorFound and ErrorMessage, never thrown.</summary>
     [Collection("stand-in")]
     public class ErrorReportingTests
     {

@@ -7,7 +7,7 @@ using Xunit;
 
 namespace Zenritix.DBAccess.Tests
 {
-    /// <summary>One test for each job of ../shared/JOBS.md, through DBHelper against the stand-in.</summary>
+    /// <summary>One test for each job that DBHelper offers, run against the stand-in.</summary>
     [Collection("stand-in")]
     public class JobTests
     {
@@ -27,15 +27,15 @@ namespace Zenritix.DBAccess.Tests
         }
 
         [Fact]
-        public void J1_ExecuteNonQueryReturnsRowsAffected()
+        public void ExecuteNonQueryReturnsRowsAffected()
         {
-            Assert.Equal(2, db.ExecuteNonQuery("INSERT INTO Items (Name, Price) VALUES ('J1a', 1), ('J1b', 2)"));
-            Assert.Equal(2, db.ExecuteNonQuery("DELETE FROM Items WHERE Name LIKE 'J1%'", fixture.Connection, Provider));
+            Assert.Equal(2, db.ExecuteNonQuery("INSERT INTO Items (Name, Price) VALUES ('Fig', 1), ('Fig', 2)"));
+            Assert.Equal(2, db.ExecuteNonQuery("DELETE FROM Items WHERE Name = 'Fig'", fixture.Connection, Provider));
             Assert.False(db.IsErrorFound);
         }
 
         [Fact]
-        public void J2_ExecuteScalarReturnsFirstValue()
+        public void ExecuteScalarReturnsFirstValue()
         {
             Assert.Equal("Pear", db.ExecuteScalar("SELECT Name FROM Items WHERE Id >= 2 ORDER BY Id"));
             Assert.Equal(3.00m, db.ExecuteScalar(Provider, fixture.Connection, "SELECT Price FROM Items WHERE Id = 3"));
@@ -47,7 +47,7 @@ namespace Zenritix.DBAccess.Tests
         }
 
         [Fact]
-        public void J3_FillTableFromQuery()
+        public void FillTableFromQuery()
         {
             var table = db.FillTable("SELECT Id, Name, Price, Added FROM Items WHERE Id <= 3 ORDER BY Id");
             Assert.Equal(new[] { "Apple", "Pear", "Plum" }, Names(table));
@@ -59,7 +59,7 @@ namespace Zenritix.DBAccess.Tests
         }
 
         [Fact]
-        public void J4_FillTableFromStoredProcedure()
+        public void FillTableFromStoredProcedure()
         {
             var select = new Hashtable { { "@OperationType", "S" } };
             Assert.Equal(new[] { "Apple", "Pear", "Plum" }, Names(db.FillTable("ItemsProc", select, false)));
@@ -70,7 +70,7 @@ namespace Zenritix.DBAccess.Tests
         }
 
         [Fact]
-        public void J5_FillDatasetGivesOneTablePerResultSet()
+        public void FillDatasetGivesOneTablePerResultSet()
         {
             var set = db.FillDataset("SELECT Name FROM Items WHERE Id = 1; SELECT Id, Price FROM Items WHERE Id IN (2, 3)");
             Assert.Equal(2, set.Tables.Count);
@@ -81,7 +81,7 @@ namespace Zenritix.DBAccess.Tests
         }
 
         [Fact]
-        public void J6_FillTableSchemaGivesColumnsAndKeyWithoutRows()
+        public void FillTableSchemaGivesColumnsAndKeyWithoutRows()
         {
             var table = db.FillTableSchema("SELECT Id, Shop, Name, Price FROM Items");
             Assert.Empty(table.Rows);
@@ -93,7 +93,7 @@ namespace Zenritix.DBAccess.Tests
         }
 
         [Fact]
-        public void J7_GetSchemaListsPrimaryKeyColumns()
+        public void GetSchemaListsPrimaryKeyColumns()
         {
             var keys = db.GetSchema("Items");
             Assert.Equal(new[] { "Id", "Shop" }, keys.Rows.Cast<DataRow>().Select(r => (string)r["COLUMN_NAME"]));
@@ -103,7 +103,7 @@ namespace Zenritix.DBAccess.Tests
         }
 
         [Fact]
-        public void J8_GetDataRowGivesFirstOrIndexedRow()
+        public void GetDataRowGivesFirstOrIndexedRow()
         {
             const string query = "SELECT Name FROM Items WHERE Id <= 3 ORDER BY Id";
             Assert.Equal("Apple", db.GetDataRow(query)["Name"]);
@@ -119,37 +119,37 @@ namespace Zenritix.DBAccess.Tests
         }
 
         [Fact]
-        public void J9_ExecuteStoredProcedureReturnsRowsOrReturnValue()
+        public void ExecuteStoredProcedureReturnsRowsOrReturnValue()
         {
-            Assert.Equal(1, db.ExecuteStoredProcedure("ItemsProc", new Hashtable { { "@OperationType", "I" }, { "@ItemName", "J9" } }, false));
+            Assert.Equal(1, db.ExecuteStoredProcedure("ItemsProc", new Hashtable { { "@OperationType", "I" }, { "@ItemName", "Kiwi" } }, false));
             Assert.Equal(15, db.ExecuteStoredProcedure("AddTen", new Hashtable { { "@n", 5 } }, true));
             Assert.Equal(42, db.ExecuteStoredProcedure("AddTen", new Hashtable { { "@n", 32 } }, true, Provider, fixture.Connection));
             Assert.False(db.IsErrorFound);
         }
 
         [Fact]
-        public void J10_ExecuteStoredProcedureNewReturnsOutPutId()
+        public void ExecuteStoredProcedureNewReturnsOutPutId()
         {
-            var insert = new Hashtable { { "@OperationType", "I" }, { "@ItemName", "J10" } };
+            var insert = new Hashtable { { "@OperationType", "I" }, { "@ItemName", "Lime" } };
             int first = db.ExecuteStoredProcedureNew("ItemsProc", insert, true);
             int second = db.ExecuteStoredProcedureNew("ItemsProc", insert, true);
             Assert.False(db.IsErrorFound);
             Assert.True(first > 3);
             Assert.Equal(first + 1, second);
-            Assert.Equal("J10", db.ExecuteScalar("SELECT Name FROM Items WHERE Id = " + second));
+            Assert.Equal("Lime", db.ExecuteScalar("SELECT Name FROM Items WHERE Id = " + second));
         }
 
         [Fact]
-        public void J11_ExecuteCommandRunsProcedureAndFillsOutput()
+        public void ExecuteCommandRunsProcedureAndFillsOutput()
         {
             var command = new SqlCommand("ItemsProc");
             command.Parameters.AddWithValue("@OperationType", "I");
-            command.Parameters.AddWithValue("@ItemName", "J11");
+            command.Parameters.AddWithValue("@ItemName", "Cherry");
             var id = command.Parameters.Add("@OutPutId", SqlDbType.Int);
             id.Direction = ParameterDirection.Output;
             Assert.Equal(1, db.ExecuteCommand(command));
             Assert.False(db.IsErrorFound);
-            Assert.Equal("J11", db.ExecuteScalar("SELECT Name FROM Items WHERE Id = " + id.Value));
+            Assert.Equal("Cherry", db.ExecuteScalar("SELECT Name FROM Items WHERE Id = " + id.Value));
         }
     }
 }
